@@ -70,10 +70,10 @@ namespace order_hub_ionic_windows_app.Controllers
             var pBytes = Marshal.AllocHGlobal(printCommands.Length);
             Marshal.Copy(printCommands, 0, pBytes, printCommands.Length);
 
-            RawPrinterHelper.SendBytesToPrinter(ConfigurationManager.AppSettings["printer-name"], pBytes, printCommands.Length);
+            var printed = RawPrinterHelper.SendBytesToPrinter(ConfigurationManager.AppSettings["printer-name"], pBytes, printCommands.Length);
 
             Marshal.FreeHGlobal(pBytes);
-            return true;
+            return printed;
         }
 
         private static bool PrintStar(byte[] printCommands)
@@ -92,15 +92,21 @@ namespace order_hub_ionic_windows_app.Controllers
                 {
                     System.Windows.MessageBox.Show("Please make sure the printer is online and try again", "Printer Offline",
                         System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                    return false;
                 }
 
                 port.WritePort(printCommands, 0, (uint)printCommands.Length);
 
                 var result = port.EndCheckedBlock();
+                if (result.Offline)
+                {
+                    return false;
+                }
                 
             }
             catch (PortException)
             {
+                return false;
             }
             finally
             {

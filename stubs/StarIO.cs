@@ -29,6 +29,8 @@ namespace StarMicronics.StarIO
     {
         public static readonly Factory I = new Factory();
 
+        public bool Offline { get; set; }
+
         public IPort GetPort(string portName, string portSettings, int timeout)
         {
             try
@@ -49,7 +51,7 @@ namespace StarMicronics.StarIO
 
             public FilePort(FileStream file) => File = file;
 
-            public StarPrinterStatus BeginCheckedBlock() => new StarPrinterStatus();
+            public StarPrinterStatus BeginCheckedBlock() => new StarPrinterStatus { Offline = I.Offline };
 
             public uint WritePort(byte[] writeBuffer, uint offset, uint size)
             {
@@ -60,7 +62,7 @@ namespace StarMicronics.StarIO
             public StarPrinterStatus EndCheckedBlock()
             {
                 File.Flush();
-                return new StarPrinterStatus();
+                return new StarPrinterStatus { Offline = I.Offline };
             }
         }
     }

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Text;
 using AudioSwitcher.AudioApi.CoreAudio;
 using Newtonsoft.Json.Linq;
+using StarMicronics.StarIO;
 using Xunit;
 
 namespace order_hub_ionic_windows_app.Tests
@@ -20,13 +21,24 @@ namespace order_hub_ionic_windows_app.Tests
 
         private static HttpResponseMessage Post(JObject order, string address = null)
         {
-            File.Delete(Printer);
             return new HttpClient().PostAsync((address ?? Address) + "print", new StringContent(order.ToString(), Encoding.UTF8, "application/json")).Result;
+        }
+
+        private static string Answer(JObject order, string address = null) => Post(order, address).Content.ReadAsStringAsync().Result;
+
+        private static string AnswerWhenPrinterCannotBeOpened(string address = null)
+        {
+            File.Delete(Printer);
+            Directory.CreateDirectory(Printer);
+            var answer = Answer(Order(), address);
+            Directory.Delete(Printer);
+            return answer;
         }
 
         private static string Print(JObject order, string address = null)
         {
-            Assert.Equal("true", Post(order, address).Content.ReadAsStringAsync().Result);
+            File.Delete(Printer);
+            Assert.Equal("true", Answer(order, address));
             return Encoding.ASCII.GetString(File.ReadAllBytes(Printer));
         }
 
@@ -59,9 +71,21 @@ namespace order_hub_ionic_windows_app.Tests
         {
             var order = Order();
             order["purchaseItems"] = new JArray();
+            File.Delete(Printer);
 
             Assert.Equal(HttpStatusCode.InternalServerError, Post(order).StatusCode);
             Assert.False(File.Exists(Printer));
+        }
+
+        [Fact]
+        public void StarPrinterThatIsOfflineOrCannotBeOpenedAnswersFalse()
+        {
+            Factory.I.Offline = true;
+            var offline = Answer(Order());
+            Factory.I.Offline = false;
+
+            Assert.Equal("false", offline);
+            Assert.Equal("false", AnswerWhenPrinterCannotBeOpened());
         }
 
         [Theory]
@@ -105,16 +129,10 @@ namespace order_hub_ionic_windows_app.Tests
             var thermal = AppDomain.CreateDomain("thermal", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = "thermal.config" });
             thermal.DoCallBack(() => AppDomain.CurrentDomain.SetData("address", Program.Start()));
 
-            var text = Print(Order(), (string)thermal.GetData("address"));
+            var address = (string)thermal.GetData("address");
 
-            AssertInOrder(text, Init, "Corner Shop\n", "Cola  #1.20\n", "#12.50\n", "PAID\n", "Ada Lovelace", Cut);
-        }
-
-        [Fact]
-        public void SpoolerRefusesPrinterInMissingFolder()
-        {
-            Assert.False(RawPrinterHelper.SendBytesToPrinter(Path.Combine("missing", "receipt.prn"), IntPtr.Zero, 0));
-            Assert.False(Directory.Exists("missing"));
+            Assert.Equal("false", AnswerWhenPrinterCannotBeOpened(address));
+            AssertInOrder(Print(Order(), address), Init, "Corner Shop\n", "Cola  #1.20\n", "#12.50\n", "PAID\n", "Ada Lovelace", Cut);
         }
     }
 }
