@@ -147,8 +147,7 @@ namespace order_hub_ionic_windows_app.Controllers
                 builder.Append(Encoding.GetEncoding(encoding).GetBytes(newLine ?? ""));
                 
                 
-                var groupForPrint = group.Substring(group.LastIndexOf('-') + 1);
-                groupForPrint = group.Substring(group.LastIndexOf('-') + 1).Replace("IMP VAT", string.Empty).Replace("TH VAT", string.Empty);
+                var groupForPrint = group.Substring(group.LastIndexOf('-') + 1).Replace("IMP VAT", string.Empty).Replace("TH VAT", string.Empty);
                 
                 var items = response.purchaseItems.Where(x => x?.bdotItem?.comm_group == group);
                 builder.AppendEmphasis(Encoding.GetEncoding(encoding).GetBytes(groupForPrint.ToUpper() + newLine));
