@@ -144,7 +144,7 @@ namespace order_hub_ionic_windows_app.Controllers
 
             foreach (var group in groups)
             {
-                builder.Append(Encoding.GetEncoding(encoding).GetBytes(newLine ?? ""));
+                builder.Append(Encoding.GetEncoding(encoding).GetBytes(newLine));
                 
                 
                 var groupForPrint = group.Substring(group.LastIndexOf('-') + 1).Replace("IMP VAT", string.Empty).Replace("TH VAT", string.Empty);
@@ -216,7 +216,7 @@ namespace order_hub_ionic_windows_app.Controllers
                 throw new Exception("No Items found on order");
             }
 
-            builder.Append(Encoding.GetEncoding(encoding).GetBytes(newLine ?? ""));
+            builder.Append(Encoding.GetEncoding(encoding).GetBytes(newLine));
             builder.Append(Encoding.GetEncoding(encoding).GetBytes("------------------------------------------" +newLine+ "Total                               #" + response.totalPrice.ToString("0.00")+ newLine + "------------------------------------------" + newLine));
             builder.AppendAlignment(AlignmentPosition.Center);
             builder.AppendMultipleHeight(2);
